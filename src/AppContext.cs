@@ -295,6 +295,9 @@ namespace BelleLin
                 // Window bounds are read at save time rather than on every move.
                 if (!form.IsDisposed) form.RememberBounds();
             }
+            // RememberBounds schedules a save, and this one already writes what it stored, so
+            // a save with nothing changed after it schedules no other.
+            saveTimer.Stop();
             SettingsStore.Save(Settings);
         }
 
