@@ -60,6 +60,8 @@ namespace BelleLin
             trayMenu.RightToLeft = RightToLeft.Yes;
             trayMenu.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point);
             trayMenu.ShowImageMargin = false;
+            // Without the image margin a check mark has no place to be drawn, so the ticks need their own.
+            trayMenu.ShowCheckMargin = true;
 
             ToolStripMenuItem openToolsMenu = new ToolStripMenuItem("فتح أداة");
             foreach (ToolDefinition tool in ToolCatalog.Tools)

@@ -362,6 +362,8 @@ namespace BelleLin
             menu.RightToLeft = RightToLeft.Yes;
             menu.Font = new Font("Segoe UI", 9f, FontStyle.Regular, GraphicsUnit.Point);
             menu.ShowImageMargin = false;
+            // Without the image margin a check mark has no place to be drawn, so the ticks need their own.
+            menu.ShowCheckMargin = true;
 
             foreach (ToolDefinition item in ToolCatalog.Tools)
             {
