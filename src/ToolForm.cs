@@ -231,14 +231,38 @@ namespace BelleLin
 
         private void WebViewProcessFailed(object sender, CoreWebView2ProcessFailedEventArgs e)
         {
-            // Only an exit of the whole browser process triggers a reload. Other failure kinds are
-            // left to the browser. BeginInvoke runs the reload on the UI thread after this event
-            // handler returns.
-            if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited || IsDisposed)
+            // A render process that exits is replaced by the reload. An exit of the whole browser
+            // process closes this WebView for good, so a new one is made in its place. Other
+            // failure kinds are left to the browser. BeginInvoke runs the recovery on the UI thread
+            // after this event handler returns.
+            if (IsDisposed)
             {
                 return;
             }
-            BeginInvoke((Action)ReloadTool);
+            if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited)
+            {
+                WebViewRuntime.Reset();
+                BeginInvoke((Action)RecreateWebView);
+            }
+            else if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited)
+            {
+                BeginInvoke((Action)ReloadTool);
+            }
+        }
+
+        private async void RecreateWebView()
+        {
+            // The closed control is swapped for a new one in the same place, which
+            // InitializeWebViewAsync sets up and navigates to the tool again.
+            WebView2 closed = webView;
+            webView = new WebView2();
+            webView.Dock = DockStyle.Fill;
+            webView.DefaultBackgroundColor = Color.FromArgb(6, 14, 28);
+            webView.AllowExternalDrop = false;
+            Controls.Add(webView);
+            webView.BringToFront();
+            closed.Dispose();
+            await InitializeWebViewAsync();
         }
 
         private void WebViewNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -28,5 +28,12 @@ namespace BelleLin
             }
             return environment;
         }
+
+        public static void Reset()
+        {
+            // An exit of the browser process ends the environment with it, so the next window
+            // creates a new one.
+            environment = null;
+        }
     }
 }
