@@ -30,7 +30,7 @@ namespace BelleLin
                     return settings;
                 }
             }
-            catch (Exception)
+            catch
             {
                 // A missing or unreadable file starts the app with defaults rather than not at all.
                 return new AppSettings();
@@ -48,7 +48,7 @@ namespace BelleLin
                     Serializer.WriteObject(stream, settings);
                 }
             }
-            catch (Exception)
+            catch
             {
                 // Save runs from a timer tick and from exit with no catch around it, so a failed
                 // write is dropped; the next change tries again.

@@ -103,10 +103,7 @@ namespace BelleLin
             header.Controls.Add(titleLabel);
             header.Controls.Add(buttons);
 
-            webView = new WebView2();
-            webView.Dock = DockStyle.Fill;
-            webView.DefaultBackgroundColor = Color.FromArgb(6, 14, 28);
-            webView.AllowExternalDrop = false;
+            CreateWebView();
 
             // Docked controls are laid out from the last added to the first. Adding the header
             // last makes it claim the top strip first, and the browser then fills what is left.
@@ -116,6 +113,15 @@ namespace BelleLin
             // This call needs pinButton to exist already, so it must stay after the buttons are
             // created.
             ApplyTopMost();
+        }
+
+        private void CreateWebView()
+        {
+            // Shared by the constructor and RecreateWebView, so a replacement looks like the first.
+            webView = new WebView2();
+            webView.Dock = DockStyle.Fill;
+            webView.DefaultBackgroundColor = Color.FromArgb(6, 14, 28);
+            webView.AllowExternalDrop = false;
         }
 
         private Button CreateHeaderButton(string text, int width, string tip)
@@ -255,10 +261,7 @@ namespace BelleLin
             // The closed control is swapped for a new one in the same place, which
             // InitializeWebViewAsync sets up and navigates to the tool again.
             WebView2 closed = webView;
-            webView = new WebView2();
-            webView.Dock = DockStyle.Fill;
-            webView.DefaultBackgroundColor = Color.FromArgb(6, 14, 28);
-            webView.AllowExternalDrop = false;
+            CreateWebView();
             Controls.Add(webView);
             webView.BringToFront();
             closed.Dispose();
